@@ -38,7 +38,7 @@ internal class Program
             Console.WriteLine("[2/4] Downloading AI models...");
             using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(15) })
             {
-                await DownloadWithProgressAsync(http, "https://downloads.vendor.example/easytradingai.zip", tempZip, CancellationToken.None);
+                await DownloadWithProgressAsync(http, Environment.GetEnvironmentVariable("EASYBOTS_MODELS_URL") ?? "https://downloads.vendor.example/easytradingai.zip", tempZip, CancellationToken.None);
             }
             Console.WriteLine();
             Console.WriteLine("Download complete.");
