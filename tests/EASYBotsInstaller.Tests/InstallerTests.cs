@@ -8,14 +8,16 @@ using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
-public class InstallerTests
+public class InstallerTests : IDisposable
 {
     private const string Installed = "MetaQuotes/Terminal/Common/Files/services/easytradingai";
+    private readonly string home = Directory.CreateTempSubdirectory("easybots-").FullName;
+
+    public void Dispose() => Directory.Delete(home, true);
 
     // Runs the built installer as a child process against a loopback server that answers every request with status and body.
-    private static async Task<(int exit, string stdout, string stderr, string home)> RunInstaller(int status, byte[] body, Action<string>? prepare = null)
+    private async Task<(int exit, string stdout, string stderr)> RunInstaller(int status, byte[] body, Action<string>? prepare = null)
     {
-        var home = Directory.CreateTempSubdirectory("easybots-").FullName;
         Directory.CreateDirectory(Path.Combine(home, "config"));
         Directory.CreateDirectory(Path.Combine(home, "tmp"));
         prepare?.Invoke(Path.Combine(home, "config"));
@@ -38,9 +40,9 @@ public class InstallerTests
             }
         });
 
-        var stubs = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(stubs, "stubs", "libuser32.dll.so"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'))!;
-        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "EASYBotsInstaller.dll"))
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "libuser32.dll.so"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "EASYBotsInstaller.dll") })
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -48,12 +50,12 @@ public class InstallerTests
         start.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
         start.Environment["TMPDIR"] = Path.Combine(home, "tmp");
         start.Environment["EASYBOTS_MODELS_URL"] = $"http://127.0.0.1:{port}/easytradingai.zip";
-        start.Environment["LD_LIBRARY_PATH"] = Path.Combine(stubs, "stubs");
+        start.Environment["LD_LIBRARY_PATH"] = Path.Combine(root, "stubs");
         using var process = Process.Start(start)!;
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();
-        return (process.ExitCode, await stdout, await stderr, home);
+        return (process.ExitCode, await stdout, await stderr);
     }
 
     private static byte[] Zip(params string[] names)
@@ -74,7 +76,7 @@ public class InstallerTests
     public async Task InstallsModelsAndReportsTheirPeriod()
     {
         string[] names = { "EURUSD/2024-01-02.bin", "EURUSD/2024-03-29.bin", "XAUUSD/2023-11-15.bin" };
-        var (exit, stdout, stderr, home) = await RunInstaller(200, Zip(names), config =>
+        var (exit, stdout, stderr) = await RunInstaller(200, Zip(names), config =>
         {
             Directory.CreateDirectory(Path.Combine(config, Installed, "EURUSD"));
             File.WriteAllText(Path.Combine(config, Installed, names[0]), "old model");
@@ -94,7 +96,7 @@ public class InstallerTests
     [InlineData(200, true, 1, "Unexpected error.", "RalsaVex.com — Unexpected Error")]
     public async Task EachFailureHasItsExitCodeAndMessage(int status, bool fileAtDestination, int code, string error, string caption)
     {
-        var (exit, stdout, stderr, _) = await RunInstaller(status, Encoding.UTF8.GetBytes("not a zip archive"),
+        var (exit, stdout, stderr) = await RunInstaller(status, Encoding.UTF8.GetBytes("not a zip archive"),
             config => { if (fileAtDestination) File.WriteAllText(Path.Combine(config, "MetaQuotes"), ""); });
 
         Assert.Equal(code, exit);
@@ -105,7 +107,7 @@ public class InstallerTests
     [Fact]
     public async Task ArchiveWithoutDatedNamesReportsNoPeriod()
     {
-        var (exit, stdout, _, _) = await RunInstaller(200, Zip("EURUSD/model.bin", "readme.txt"));
+        var (exit, stdout, _) = await RunInstaller(200, Zip("EURUSD/model.bin", "readme.txt"));
 
         Assert.Equal(0, exit);
         Assert.Contains("Ai Model data period detected.", stdout);
