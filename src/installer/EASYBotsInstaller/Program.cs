@@ -63,13 +63,13 @@ internal class Program
             Console.WriteLine();
 
             MessageBoxW(IntPtr.Zero,
-                $"Installation successful.\n\n" +
+                "Installation successful.\n\n" +
                 $"{(dateRange is not null
-                    ? $"EASY Bots are now ready for backtesting in MetaTrader 5 Strategy Tester.\n" +
-                      $"AI model data is available for the period:\n" +
+                    ? "EASY Bots are now ready for backtesting in MetaTrader 5 Strategy Tester.\n" +
+                      "AI model data is available for the period:\n" +
                       $"{dateRange.Value.min:yyyy-MM-dd} to {dateRange.Value.max:yyyy-MM-dd}\n\n"
                     : "EASY Bots are now ready for backtesting in MetaTrader 5 Strategy Tester.\n\n")}" +
-                $"Press OK to continue.",
+                "Press OK to continue.",
                 "RalsaVex.com — AI Model Installation Complete",
                 MB_OK | MB_ICONINFORMATION
             );
