@@ -213,7 +213,7 @@ internal class Program
 
         if (total.HasValue && total.Value > 0)
         {
-            double percent = (double)downloaded * 100.0 / total.Value;
+            double percent = downloaded * 100.0 / total.Value;
             long remain = Math.Max(0, total.Value - downloaded);
             double etaSec = speed > 0 ? remain / speed : double.NaN;
 
