@@ -240,7 +240,7 @@ internal class Program
 
         foreach (var entry in Directory.EnumerateFileSystemEntries(root, "*", SearchOption.AllDirectories))
         {
-            var name = Path.GetFileNameWithoutExtension(Path.GetFileName(entry));
+            var name = Path.GetFileNameWithoutExtension(entry);
             if (DateTime.TryParseExact(name, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             {
                 if (min is null || d < min) min = d;
